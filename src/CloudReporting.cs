@@ -1,19 +1,14 @@
 using System;
-using Dorrevio.Net.Managers.Email;
 using Dorrevio.Net.Utility;
 using Dorrevio.Net.Settings;
 using System.Collections.Generic;
 using Dorrevio.Net.Models.Security.Authentication;
-using Dorrevio.Net.Models.Security.ResourceAccess;
 using Dorrevio.Net.Managers.Authentication;
 using System.Diagnostics;
 using Dorrevio.Net.Core.Security.LoginTicket;
 using System.Security.Principal;
-using System.Net;
 using log4net;
-using Dorrevio.Net.Models.Activity.AccountActivity;
 using Dorrevio.Net.Managers.CloudReporting;
-using Dorrevio.Net.Managers.CBU;
 
 namespace Dorrevio.Service.CloudReporting
 {

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Threading;
 using log4net;
 using log4net.Core;
-using Dorrevio.Net.Models.Activity.Notification;
 using Dorrevio.Net.Utility;
 using CommandLine;
 using Dorrevio.Net.Managers.CloudReporting;

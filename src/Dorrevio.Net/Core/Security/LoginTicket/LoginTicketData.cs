@@ -1,0 +1,7 @@
+namespace Dorrevio.Net.Core.Security.LoginTicket
+{
+    public class LoginTicketData
+    {
+        public bool IsAuthenticated { get; set; }
+    }
+}
