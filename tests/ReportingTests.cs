@@ -12,7 +12,7 @@ namespace Dorrevio.Service.CloudReporting.Tests
     /// and reads its exit code, its output and email_queue. The tests stay in this one class, so
     /// xunit runs them one at a time: the program holds a single-instance lock.
     /// </summary>
-    public class ReportingTests
+    public class ReportingTests : IDisposable
     {
         private const string DB = "Host=localhost;Database=dorrevio;Username=dorrevio;Password=dorrevio";
         private static readonly string Program =
@@ -31,6 +31,12 @@ namespace Dorrevio.Service.CloudReporting.Tests
                 new[] { "A", "A", "B", "C" },
                 new[] { "a1@x.org", "a2@x.org", "b@x.org", "c@x.org" },
                 new[] { "Daily", "Daily", "Daily", "Weekly" });
+        }
+
+        // Leaves the tables empty for the README's own steps.
+        public void Dispose()
+        {
+            Sql("TRUNCATE app_user, report_subscription, email_queue");
         }
 
         [Fact]
@@ -110,14 +116,22 @@ namespace Dorrevio.Service.CloudReporting.Tests
         }
 
         [Fact]
-        public void SecondRunExitsWhileTheLockIsHeld()
+        public void SecondRunExitsWhileTheFirstHoldsTheLock()
         {
-            string lockPath = Path.Combine(Path.GetTempPath(), "reporting.lock");
-            using (new FileStream(lockPath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None))
+            using (Process first = Start("daily", "-c", _mConf))
             {
+                // The first run holds the lock while it waits at "Queue emails? [y/N]".
+                int c;
+                while ((c = first.StandardOutput.Read()) != '?' && c != -1)
+                {
+                }
                 Assert.Equal(1, Run("", "daily", "-f", "-c", _mConf).Code);
+                first.StandardInput.WriteLine("y");
+                first.StandardInput.Close();
+                first.WaitForExit();
+                Assert.Equal(0, first.ExitCode);
             }
-            Assert.Null(Queue());
+            Assert.Equal("A Daily a1@x.org,a2@x.org; B Daily b@x.org", Queue());
         }
 
         private string WriteConf(string _user, string _password)
@@ -152,6 +166,19 @@ namespace Dorrevio.Service.CloudReporting.Tests
 
         private (int Code, string Out, string Err) Run(string _input, params string[] _args)
         {
+            using (Process process = Start(_args))
+            {
+                process.StandardInput.Write(_input);
+                process.StandardInput.Close();
+                Task<string> output = process.StandardOutput.ReadToEndAsync();
+                string error = process.StandardError.ReadToEnd();
+                process.WaitForExit();
+                return (process.ExitCode, output.Result, error);
+            }
+        }
+
+        private Process Start(params string[] _args)
+        {
             ProcessStartInfo start = new ProcessStartInfo("dotnet")
             {
                 RedirectStandardInput = true,
@@ -164,15 +191,7 @@ namespace Dorrevio.Service.CloudReporting.Tests
                 start.ArgumentList.Add(arg);
             }
             start.Environment["HOME"] = _mHome;
-            using (Process process = Process.Start(start))
-            {
-                process.StandardInput.Write(_input);
-                process.StandardInput.Close();
-                Task<string> output = process.StandardOutput.ReadToEndAsync();
-                string error = process.StandardError.ReadToEnd();
-                process.WaitForExit();
-                return (process.ExitCode, output.Result, error);
-            }
+            return Process.Start(start);
         }
     }
 }
