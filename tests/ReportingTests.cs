@@ -37,6 +37,7 @@ namespace Dorrevio.Service.CloudReporting.Tests
         public void Dispose()
         {
             Sql("TRUNCATE app_user, report_subscription, email_queue");
+            Directory.Delete(_mHome, true);
         }
 
         [Fact]
@@ -103,16 +104,20 @@ namespace Dorrevio.Service.CloudReporting.Tests
         }
 
         [Fact]
-        public void DefaultConfigIsUsedWithoutC()
+        public void DefaultConfigAndLogConfigAreUsedWithoutC()
         {
             var run = Run("", "daily", "-f");
             Assert.Equal(1, run.Code);
             Assert.Contains("Some Error Occurred !!", run.Err);
 
-            Directory.CreateDirectory(Path.Combine(_mHome, ".config", "cbu"));
-            File.Copy(_mConf, Path.Combine(_mHome, ".config", "cbu", "reporting.yaml"));
+            // The example log config writes ~/.local/state/cbu/reporting.log with ApplicationEnv.
+            string cbu = Directory.CreateDirectory(Path.Combine(_mHome, ".config", "cbu")).FullName;
+            File.Copy(_mConf, Path.Combine(cbu, "reporting.yaml"));
+            File.Copy(Path.Combine(Program, "../../../../../conf/reporting.log4net.config"),
+                      Path.Combine(cbu, "reporting.log4net.config"));
             Assert.Equal(0, Run("", "daily", "-f").Code);
             Assert.Equal("A Daily a1@x.org,a2@x.org; B Daily b@x.org", Queue());
+            Assert.Contains("[test] INFO", File.ReadAllText(Path.Combine(_mHome, ".local/state/cbu/reporting.log")));
         }
 
         [Fact]
