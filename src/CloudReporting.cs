@@ -19,7 +19,7 @@ namespace Dorrevio.Service.CloudReporting
     public class CloudReporting
     {
         CloudReportingManager cloudReportingManager = new CloudReportingManager();
-        public void RunCloudReportingService(CloudReportingManager.EmailType emailtype = 0, RunMode mode = 0)
+        public void RunCloudReportingService(CloudReportingManager.EmailType emailtype = CloudReportingManager.EmailType.Daily, RunMode mode = RunMode.Prompt)
         {
             using (new ScopeLog())
             {
