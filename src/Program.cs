@@ -83,10 +83,9 @@ namespace Dorrevio.Service.CloudReporting
             if (new[]{_opts.DryRun, _opts.Force, _opts.Interactive}
                         .Count(o => o) > 1)
             {
-                string e = "Conflicting options. Specify only one of --dryrun, --force, or --interactive. --interactive is the default.";
                 // Console logging is set up only after argument parsing, so this message is
                 // written to stderr directly.
-                Console.Error.WriteLine(e);
+                Console.Error.WriteLine("Conflicting options. Specify only one of --dryrun, --force, or --interactive. --interactive is the default.");
                 Environment.Exit(1);
             }
             else if (_opts.DryRun)
@@ -145,8 +144,7 @@ namespace Dorrevio.Service.CloudReporting
                 singleton.Start();
 
                 // Only a null name falls back to the default config path.
-                string _conf = _mConfigName ?? DorrevioUtil.GetAppConfig( CATO, false );
-                YamlConfManager.LoadYamlConfiguration(_conf);
+                YamlConfManager.LoadYamlConfiguration(_mConfigName ?? DorrevioUtil.GetAppConfig( CATO, false ));
 
                 // This reads from the YAML config, so it must come after LoadYamlConfiguration.
                 GlobalContext.Properties["_Environment"] = YamlConfManager.GetScalarValue("appSetting",  "ApplicationEnv");
